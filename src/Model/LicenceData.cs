@@ -19,6 +19,17 @@ namespace Mivolix.PrintAdmin.Licence.Model
         private const int TrialMaxPrinters = 2;
         #endregion
 
+        #region enum
+        /// <summary>
+        /// 接続拠点：Localはキーを作ったホストだけで、Serverはどのホストでも復号できる
+        /// </summary>
+        public enum Host
+        {
+            Local,
+            Server
+        }
+        #endregion
+
         #region class variable
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
         private char[] header;

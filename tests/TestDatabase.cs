@@ -1,0 +1,61 @@
+using System;
+using System.Configuration;
+using System.Data.SQLite;
+using System.IO;
+using Mivolix.PrintAdmin.Licence;
+using Mivolix.PrintAdmin.Licence.Model;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// The test database of App.config, made anew from the shipped schema, and keys made as the
+    /// key issuer makes them.
+    /// </summary>
+    internal static class TestDatabase
+    {
+        public static string ConnectionString
+        {
+            get { return ConfigurationManager.ConnectionStrings["PrintAdminDbContext"].ConnectionString; }
+        }
+
+        public static void Reset()
+        {
+            Execute("DROP TABLE IF EXISTS LicenceKeys; DROP TABLE IF EXISTS Users; " +
+                    File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")));
+        }
+
+        public static void Execute(string sql, params (string Name, object Value)[] parameters)
+        {
+            using (var connection = new SQLiteConnection(ConnectionString))
+            using (var command = new SQLiteCommand(sql, connection))
+            {
+                connection.Open();
+                foreach (var parameter in parameters)
+                {
+                    command.Parameters.AddWithValue(parameter.Name, parameter.Value);
+                }
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public static void SetSetupTime(DateTime setupTime)
+        {
+            Execute("UPDATE LicenceKeys SET SetupTime = @time", ("@time", setupTime.ToUniversalTime()));
+        }
+
+        public static LicenceData NewLicence(ushort serial, Action<LicenceData> setup = null)
+        {
+            var licence = new LicenceData { SerialNumber = "SEJ01" + serial, Trial = false };
+            setup?.Invoke(licence);
+            return licence;
+        }
+
+        public static string NewKey(ushort serial, Action<LicenceData> setup = null, LicenceData.Host host = LicenceData.Host.Server)
+        {
+            return LicenceEncoding.CreateLicenceKey(NewLicence(serial, setup), (int)host).Key;
+        }
+    }
+}
