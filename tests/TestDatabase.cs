@@ -48,9 +48,20 @@ namespace Tests
 
         public static LicenceData NewLicence(ushort serial, Action<LicenceData> setup = null)
         {
-            var licence = new LicenceData { SerialNumber = "SEJ01" + serial, Trial = false };
+            var licence = new LicenceData { SerialNumber = "SEJ01" + serial.ToString("D5"), Trial = false };
             setup?.Invoke(licence);
             return licence;
+        }
+
+        /// <summary>
+        /// An ExpiredDate licence: the month is the type, the year and day share the unit and value bits.
+        /// </summary>
+        public static void SetExpiryDate(LicenceData licence, DateTime date)
+        {
+            int years = date.Year - 2013;
+            licence.PeriodType = (PeriodType)date.Month;
+            licence.PeriodUnit = (PeriodUnit)(years >> 4);
+            licence.PeriodValue = ((years & 0x0F) << 5 | (date.Day - 1)) + 1;
         }
 
         public static string NewKey(ushort serial, Action<LicenceData> setup = null, LicenceData.Host host = LicenceData.Host.Server)
