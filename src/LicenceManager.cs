@@ -598,14 +598,15 @@ namespace Mivolix.PrintAdmin.Licence
                         switch (licenceData.PeriodUnit)
                         {
                             case PeriodUnit.Year:
-                                // The period is reduced by one unit because the static overload
-                                // adds a day back. With SetupTime on 1 March and a Day period of
-                                // 30, ExpiredDate is 30 March and 31 days remain on the setup day.
-                                ExpiredDate = licenceKey.SetupTime.AddYears(licenceData.PeriodValue - 1);
+                                // The last valid day is one day before the period ends, because
+                                // the static overload adds a day back. With SetupTime on 1 March
+                                // and a Day period of 30, ExpiredDate is 30 March and 30 days
+                                // remain on the setup day.
+                                ExpiredDate = licenceKey.SetupTime.AddYears(licenceData.PeriodValue).AddDays(-1);
                                 break;
 
                             case PeriodUnit.Month:
-                                ExpiredDate = licenceKey.SetupTime.AddMonths(licenceData.PeriodValue - 1);
+                                ExpiredDate = licenceKey.SetupTime.AddMonths(licenceData.PeriodValue).AddDays(-1);
                                 break;
 
                             case PeriodUnit.Day:

@@ -46,6 +46,11 @@ namespace Tests
             Execute("UPDATE LicenceKeys SET SetupTime = @time", ("@time", setupTime.ToUniversalTime()));
         }
 
+        public static void StoreKey(string key)
+        {
+            Execute("UPDATE LicenceKeys SET Key = @key", ("@key", key));
+        }
+
         public static LicenceData NewLicence(ushort serial, Action<LicenceData> setup = null)
         {
             var licence = new LicenceData { SerialNumber = "SEJ01" + serial.ToString("D5"), Trial = false };
