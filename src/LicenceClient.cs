@@ -55,7 +55,7 @@ namespace Mivolix.PrintAdmin.Licence
         private static string GetRecievedData(string licenceKey, IPAddressHelper.Ipv4AddressInfo ipAddress)
         {
             var localEndPoint = new IPEndPoint(ipAddress.IPv4Address, 0);
-            var client = new UdpClient(localEndPoint);
+            var client = new UdpClient(localEndPoint) { EnableBroadcast = true };
             var data = Encoding.ASCII.GetBytes(licenceKey);
             client.Send(data, data.Length, new IPEndPoint(ipAddress.BroadCastAddress, TargetPortNumber));
 

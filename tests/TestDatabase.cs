@@ -21,15 +21,51 @@ namespace Tests
             get { return ConfigurationManager.ConnectionStrings["PrintAdminDbContext"].ConnectionString; }
         }
 
+        /// <summary>
+        /// The network namespace of the other host that tests/run makes. Tests that probe the
+        /// network ask for it first, so that they never run outside the namespaces.
+        /// </summary>
+        public static string OtherHost
+        {
+            get
+            {
+                return Environment.GetEnvironmentVariable("LICENCE_OTHER_NETNS")
+                    ?? throw new InvalidOperationException("These tests probe the network: run them with tests/run.");
+            }
+        }
+
         public static void Reset()
         {
-            Execute("DROP TABLE IF EXISTS LicenceKeys; DROP TABLE IF EXISTS Users; " +
-                    File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")));
+            Run(ConnectionString, Schema);
+        }
+
+        /// <summary>
+        /// A database made from the schema at the given path, holding the given key.
+        /// </summary>
+        public static void CreateDatabase(string path, string key)
+        {
+            string connectionString = "Data Source=" + path;
+            Run(connectionString, Schema);
+            Run(connectionString, "UPDATE LicenceKeys SET Key = @key", ("@key", key));
         }
 
         public static void Execute(string sql, params (string Name, object Value)[] parameters)
         {
-            using (var connection = new SQLiteConnection(ConnectionString))
+            Run(ConnectionString, sql, parameters);
+        }
+
+        private static string Schema
+        {
+            get
+            {
+                return "DROP TABLE IF EXISTS LicenceKeys; DROP TABLE IF EXISTS Users; " +
+                       File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql"));
+            }
+        }
+
+        private static void Run(string connectionString, string sql, params (string Name, object Value)[] parameters)
+        {
+            using (var connection = new SQLiteConnection(connectionString))
             using (var command = new SQLiteCommand(sql, connection))
             {
                 connection.Open();
