@@ -37,7 +37,7 @@ namespace Example
 
                 case "notify":
                     manager.SendExpireNotifyMail();
-                    Console.WriteLine("SendExpireNotifyMail: done");
+                    Console.WriteLine("SendExpireNotifyMail: SendMailTime {0}", manager.GetCurrentLicenceKey().SendMailTime);
                     Console.WriteLine("WriteAndNotifySystemLog: {0}", manager.WriteAndNotifySystemLog());
                     return 0;
 

@@ -496,6 +496,7 @@ namespace Mivolix.PrintAdmin.Licence
                 subject = String.Format(subject, Resources.Resources.r_ProductName);
 
                 string body = Resources.Resources.r_mLicNGMsg2;		//「{0}」は製品ご利用の際にはライセンスキーの登録が必要です。 この時点では評価版でのご利用となります。 正しいライセンスキーのご登録をお願いいたします。
+                body = String.Format(body, Resources.Resources.r_ProductName);
 
                 var sendmail = new SendMail.SendMail();
                 sendmail.SendTextMail(mailAddressList, subject, body);
