@@ -29,7 +29,7 @@ namespace Mivolix.PrintAdmin.Licence
             try
             {
                 var tasks = IPAddressHelper.EnumLocalBroadcastIPAddresses()
-                    .Select(ip => Task.Run(() => GetRecievedData(licenceKey, ip))).ToArray();
+                    .Select(ip => Task.Run(() => GetReceivedData(licenceKey, ip))).ToArray();
 
                 Task.WaitAll(tasks, TimeSpan.FromSeconds(3));
 
@@ -52,7 +52,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// <param name="licenceKey">認証キー文字列</param>
         /// <param name="ipAddress">送信元およびブロードキャストのアドレス情報</param>
         /// <returns>受信した文字列</returns>
-        private static string GetRecievedData(string licenceKey, IPAddressHelper.Ipv4AddressInfo ipAddress)
+        private static string GetReceivedData(string licenceKey, IPAddressHelper.Ipv4AddressInfo ipAddress)
         {
             var localEndPoint = new IPEndPoint(ipAddress.IPv4Address, 0);
             var client = new UdpClient(localEndPoint) { EnableBroadcast = true };

@@ -38,7 +38,7 @@ namespace Mivolix.PrintAdmin.Licence
             {
                 udpClient = new UdpClient(ReceivedPortNumber);
                 // Receiving is asynchronous. Each callback re-arms the next receive.
-                udpClient.BeginReceive(ReceiveSameLicnece, null);
+                udpClient.BeginReceive(ReceiveSameLicence, null);
                 DebugLog.Write().Invoke();
             }
             catch (Exception e)
@@ -58,7 +58,7 @@ namespace Mivolix.PrintAdmin.Licence
         #endregion
 
         #region protected
-        public void ReceiveSameLicnece(IAsyncResult ar)
+        public void ReceiveSameLicence(IAsyncResult ar)
         {
             DebugLog.Write().Invoke(ar);
             // After Dispose the client is closed, and EndReceive would throw.
@@ -90,7 +90,7 @@ namespace Mivolix.PrintAdmin.Licence
                 // Re-arms the receive only while the client is still open.
                 if (!disposed && udpClient != null)
                 {
-                    udpClient.BeginReceive(ReceiveSameLicnece, null);
+                    udpClient.BeginReceive(ReceiveSameLicence, null);
                 }
             }
             catch (Exception e)
