@@ -211,7 +211,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>数</returns>
         public static int CalcCountDownDays(DateTime expiredDate)
         {
-            DebugLog.Write()(new object[] { expiredDate });
+            DebugLog.Write()(expiredDate);
             // 計算では日単位の差を取る
 
             DateTime today = DateTime.Today;
@@ -221,7 +221,7 @@ namespace Mivolix.PrintAdmin.Licence
             // 期限切れの場合にはゼロを返す
             if (lastDate < today)
             {
-                DebugLog.Write()(new object[] { ExpiredDayValue });
+                DebugLog.Write()(ExpiredDayValue);
                 return ExpiredDayValue;
             }
 
@@ -229,7 +229,7 @@ namespace Mivolix.PrintAdmin.Licence
             // Both dates are midnight values, so TotalDays is already whole here. Ceiling only
             // matters if expiredDate carries a time part, which AddDays(1).Date strips.
             int days = (int)Math.Ceiling(ts.TotalDays);
-            DebugLog.Write()(new object[] { days });
+            DebugLog.Write()(days);
             return days;
         }
 
@@ -240,17 +240,17 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>ライセンス情報</returns>
         public LicenceData GetLicenceData(LicenceKey licenceKey)
         {
-            DebugLog.Write()(new object[] { licenceKey });
+            DebugLog.Write()(licenceKey);
 
             if (licenceKey == null)
             {
                 PrintAdminArgumentException e = new PrintAdminArgumentException("licenceKey");
-                DebugLog.Write()(new object[] { e });
+                DebugLog.Write()(e);
                 throw e;
             }
 
             LicenceData data = LicenceEncoding.GetLicenceData(licenceKey);
-            DebugLog.Write()(new object[] { data });
+            DebugLog.Write()(data);
 
             return data;
         }
@@ -286,9 +286,9 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>true=重複あり、false＝重複なし</returns>
         public bool IsExistedLicence(string licenceKey)
         {
-            DebugLog.Write()(new object[] { licenceKey });
+            DebugLog.Write()(licenceKey);
             bool exist = LicenceClient.ProbeSameLicence(licenceKey);
-            DebugLog.Write()(new object[] { exist });
+            DebugLog.Write()(exist);
             return exist;
         }
 
@@ -299,7 +299,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>チェックに成功したかどうか。</returns>
         public bool IsValidateLicence(string licenceKey)
         {
-            DebugLog.Write()(new object[] { licenceKey });
+            DebugLog.Write()(licenceKey);
 
             // ライセンスキーをデコード
             LicenceData licenceData = LicenceEncoding.GetLicenceData(new LicenceKey()
@@ -310,7 +310,7 @@ namespace Mivolix.PrintAdmin.Licence
             if (licenceData == null)
             {
                 // ライセンス情報は取得できなかった｡
-                DebugLog.Write()(new object[] { false });
+                DebugLog.Write()(false);
                 return false;
             }
 
@@ -318,12 +318,12 @@ namespace Mivolix.PrintAdmin.Licence
             // the decoded serial number.
             if (!licenceData.SerialNumber.Contains(LicenseHeader))
             {
-                DebugLog.Write()(new object[] { false });
+                DebugLog.Write()(false);
                 return false;
             }
 
             bool ret = IsValidateLicence(licenceData.SerialNumber, licenceKey);
-            DebugLog.Write()(new object[] { ret });
+            DebugLog.Write()(ret);
             return ret;
         }
 
@@ -337,7 +337,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// </summary>
         public void SendExpireNotifyMail()
         {
-            DebugLog.Write()(new object[0]);
+            DebugLog.Write()();
             // A fresh instance is used, so the countdown always comes from the database even when
             // this instance is in unit test mode.
             LicenceManager licenceManager = new LicenceManager();
@@ -347,7 +347,7 @@ namespace Mivolix.PrintAdmin.Licence
             // (10 or 30). Other days, and unlimited licences, send nothing.
             if (!countDownDays.HasValue || !expiredNotifyDays.Contains(countDownDays.Value))
             {
-                DebugLog.Write()(new object[0]);
+                DebugLog.Write()();
                 return; // Not Send
             }
 
@@ -359,7 +359,7 @@ namespace Mivolix.PrintAdmin.Licence
                     () => {
                         if (!licence.SendMailTime.HasValue)
                         {
-                            DebugLog.Write()(new object[] { true });
+                            DebugLog.Write()(true);
                             return true;
                         }
 
@@ -370,7 +370,7 @@ namespace Mivolix.PrintAdmin.Licence
 
                 if (!sendMailFlag)
                 {
-                    DebugLog.Write()(new object[0]);
+                    DebugLog.Write()();
                     return; // Not Send
                 }
             }
@@ -411,11 +411,11 @@ namespace Mivolix.PrintAdmin.Licence
                     // Any failure, including the database update, surfaces as a
                     // PrintAdminMailSendException wrapping the cause.
                     PrintAdminMailSendException ex = new PrintAdminMailSendException(String.Empty, e);
-                    DebugLog.Write()(new object[] { ex });
+                    DebugLog.Write()(ex);
                     throw ex;
                 }
 
-                DebugLog.Write()(new object[0]);
+                DebugLog.Write()();
             }
             // メール送信終了
         }
@@ -427,7 +427,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>結果</returns>
         public bool UpdateLicence(string licenceKey)
         {
-            DebugLog.Write()(new object[] { licenceKey });
+            DebugLog.Write()(licenceKey);
 
             // ライセンスキーをデコード
             LicenceData licenceData = LicenceEncoding.GetLicenceData(new LicenceKey()
@@ -438,12 +438,12 @@ namespace Mivolix.PrintAdmin.Licence
             if (licenceData == null)
             {
                 // ライセンス情報は取得できなかった
-                DebugLog.Write()(new object[] { false });
+                DebugLog.Write()(false);
                 return false;
             }
 
             bool ret = UpdateLicence(licenceData.SerialNumber, licenceKey);
-            DebugLog.Write()(new object[] { ret });
+            DebugLog.Write()(ret);
             return ret;
         }
 
@@ -453,7 +453,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>通知を行った場合true</returns>
         public bool WriteAndNotifySystemLog()
         {
-            DebugLog.Write()(new object[0]);
+            DebugLog.Write()();
 
             using (LicenceDbContext dbContext = LicenceDbContext.CreateDbContext())
             {
@@ -465,7 +465,7 @@ namespace Mivolix.PrintAdmin.Licence
                 if (licenceKey.IsNotifyExpired == true)
                 {
                     // メール送信済みの場合はログ出力を行わない
-                    DebugLog.Write()(new object[] { false });
+                    DebugLog.Write()(false);
                     return false;
                 }
             }
@@ -476,7 +476,7 @@ namespace Mivolix.PrintAdmin.Licence
             // with days left both stop here.
             if (countDownDays == null || countDownDays > 0)
             {
-                DebugLog.Write()(new object[] { false });
+                DebugLog.Write()(false);
                 return false;
             }
 
@@ -516,7 +516,7 @@ namespace Mivolix.PrintAdmin.Licence
                 // このメソッドで例外を発生させない。
             }
 
-            DebugLog.Write()(new object[] { true });
+            DebugLog.Write()(true);
             return true;
         }
 
@@ -526,14 +526,14 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>ライセンスキー</returns>
         public LicenceKey GetCurrentLicenceKey()
         {
-            DebugLog.Write()(new object[0]);
+            DebugLog.Write()();
 
             using (LicenceDbContext dbcontext = LicenceDbContext.CreateDbContext())
             {
                 // ライセンスキー情報テーブルから、データを取得
                 LicenceKey licenceKey = dbcontext.LicenceKeys.FirstOrDefault();
 
-                DebugLog.Write()(new object[] { licenceKey });
+                DebugLog.Write()(licenceKey);
                 return licenceKey;
             }
         }
@@ -550,7 +550,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>残り日数</returns>
         private int? CalcCountDownDays(LicenceData licenceData, bool expiredFlagCheck = true)
         {
-            DebugLog.Write()( new object[] { licenceData } );
+            DebugLog.Write()(licenceData);
             // None means an unlimited licence and returns null. All callers treat null as "no
             // countdown", so no expiry mail is sent and ExpiredDate is null.
             switch (licenceData.PeriodType)
@@ -571,7 +571,7 @@ namespace Mivolix.PrintAdmin.Licence
                         if (licenceKey == null)
                         {
                             PrintAdminInvalidOperationException e = new PrintAdminInvalidOperationException();
-                            DebugLog.Write()(new object[] { e });
+                            DebugLog.Write()(e);
                             throw e;
                         }
 
@@ -583,14 +583,14 @@ namespace Mivolix.PrintAdmin.Licence
                             // 期限切れフラグを確認する
                             if (licenceKey.IsNotifyExpired)
                             {
-                                DebugLog.Write()(new object[] { 0 });
+                                DebugLog.Write()(0);
                                 return 0;
                             }
 
                             // ライセンス登録日が当日よりも先になっていたら0を返す。※未来日指定の時対策
                             if (licenceKey.SetupTime.Date > DateTime.Today)
                             {
-                                DebugLog.Write()(new object[] { 0 });
+                                DebugLog.Write()(0);
                                 return 0;
                             }
                         }
@@ -616,19 +616,19 @@ namespace Mivolix.PrintAdmin.Licence
 
                             default:
                                 PrintAdminException e = new PrintAdminException();
-                                DebugLog.Write()(new object[] { e });
+                                DebugLog.Write()(e);
                                 throw e;
                         }
 
                         int result = CalcCountDownDays(ExpiredDate);
 
-                        DebugLog.Write()(new object[] { result });
+                        DebugLog.Write()(result);
                         return result;
                     }
 
                 default:
                     PrintAdminException ex = new PrintAdminException();
-                    DebugLog.Write()(new object[] { ex });
+                    DebugLog.Write()(ex);
                     throw ex;
             }
         }
@@ -641,7 +641,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>チェックに成功したかどうか。</returns>
         private bool IsValidateLicence(string serialNumber, string licenceKey)
         {
-            DebugLog.Write()(new object[] { serialNumber, licenceKey });
+            DebugLog.Write()(serialNumber, licenceKey);
 
             // 現在のライセンスキー情報をチェック
             LicenceData currentLicence = CurrentLicence;
@@ -661,14 +661,14 @@ namespace Mivolix.PrintAdmin.Licence
                 if (licenceCountDown != null && licenceCountDown == ExpiredDayValue)
                 {
                     // 有効期限切れ
-                    DebugLog.Write()(new object[] { false });
+                    DebugLog.Write()(false);
                     return false;
                 }
 
                 // ライセンスキーが変更されていない
                 if (licenceKey.Equals(GetCurrentLicenceKey().Key))
                 {
-                    DebugLog.Write()(new object[] { false });
+                    DebugLog.Write()(false);
                     return false;
                 }
             }
@@ -676,7 +676,7 @@ namespace Mivolix.PrintAdmin.Licence
             // ライセンスキーの有効性は問題ないと判断する。
 
             // 結果
-            DebugLog.Write()(new object[] { true });
+            DebugLog.Write()(true);
             return true;
         }
 
@@ -688,7 +688,7 @@ namespace Mivolix.PrintAdmin.Licence
         /// <returns>結果</returns>
         private bool UpdateLicence(string serialNumber, string licenceKey)
         {
-            DebugLog.Write()(new object[] { serialNumber, licenceKey });
+            DebugLog.Write()(serialNumber, licenceKey);
             // The static lock serialises updates across all LicenceManager instances in the
             // process. The validation and duplicate checks and the write then happen as one step
             // per process.
@@ -703,7 +703,7 @@ namespace Mivolix.PrintAdmin.Licence
                         if (!IsValidateLicence(serialNumber, licenceKey) || IsExistedLicence(licenceKey))
                         {
                             // ライセンスの違法性、それか登録済みのライセンスがある
-                            DebugLog.Write()(new object[] { false });
+                            DebugLog.Write()(false);
                             return false;
                         }
 
@@ -724,12 +724,12 @@ namespace Mivolix.PrintAdmin.Licence
                         dbContext.SaveChanges();
                     }
 
-                    DebugLog.Write()(new object[] { true });
+                    DebugLog.Write()(true);
                     return true;
                 }
                 catch (Exception)
                 {
-                    DebugLog.Write()(new object[] { false });
+                    DebugLog.Write()(false);
                     return false;
                 }
             }
