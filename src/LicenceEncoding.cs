@@ -135,8 +135,8 @@ namespace Mivolix.PrintAdmin.Licence
         private static string Encrypt(LicenceData licence, string hostName)
         {
             //暗号解読用パスワード生成パラメータ生成
-            byte[] IV = new byte[128 / 8];
-            byte[] Key = new byte[128 / 8];
+            byte[] IV = new byte[BlockSize / 8];
+            byte[] Key = new byte[KeySize / 8];
 
             //CRC生成
             byte[] licenceByte = licence.ToBytes();
