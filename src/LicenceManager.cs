@@ -179,8 +179,8 @@ namespace Mivolix.PrintAdmin.Licence
                     // Subtracting one day turns the remaining-day count back into the last valid
                     // date. For example, 3 days remaining today gives today + 2. With 0 days
                     // remaining, this gives yesterday.
-                    int calcCountDom = this.CalcCountDownDays(data, false).Value - 1;
-                    return DateTime.Today.AddDays(calcCountDom);
+                    int daysToLastDay = this.CalcCountDownDays(data, false).Value - 1;
+                    return DateTime.Today.AddDays(daysToLastDay);
                 }
                 else
                 {
